@@ -11,7 +11,8 @@ public sealed class CalratecHotkey : NativeWindow, IDisposable
     {
         capture = callback;
         // Parent -3 is HWND_MESSAGE, which makes this a message-only window that is never shown.
-        CreateHandle(new CreateParams { Caption = "Calratec hotkey listener", Parent = new IntPtr(-3) });
+        // Mono's X11 driver cannot resolve that parent, so there the window has none.
+        CreateHandle(new CreateParams { Caption = "Calratec hotkey listener", Parent = Type.GetType("Mono.Runtime") == null ? new IntPtr(-3) : IntPtr.Zero });
         int id = 1;
         // With MOD_NOREPEAT, holding the keys does not send further requests.
         const uint modifiers = 0x4006; // MOD_CONTROL | MOD_SHIFT | MOD_NOREPEAT
@@ -38,6 +39,8 @@ public sealed class CalratecHotkey : NativeWindow, IDisposable
 
     /// <summary>
     /// The registration belongs to this handle, so it is released before the handle is destroyed.
+    /// Mono's X11 driver cannot destroy a window that belongs to no control, so there the handle
+    /// is only released.
     /// </summary>
-    public void Dispose() { UnregisterHotKey(Handle, 1); DestroyHandle(); }
+    public void Dispose() { UnregisterHotKey(Handle, 1); if (Type.GetType("Mono.Runtime") == null) DestroyHandle(); else ReleaseHandle(); }
 }
