@@ -50,9 +50,8 @@ public class CalratecTrayTests : IDisposable
     {
         using (Process process = Start(program, arguments))
         {
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
+            if (!process.WaitForExit(30000)) process.Kill();
+            return process.StandardOutput.ReadToEnd();
         }
     }
 
