@@ -26,10 +26,11 @@ public class CalratecTrayTests : IDisposable
     {
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
-        server = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
+        int port = ((IPEndPoint)free.LocalEndpoint).Port;
+        server = "http://127.0.0.1:" + port;
         free.Stop();
         Directory.CreateDirectory(home);
-        stand = Start("mono", "CalratecServer.exe " + server.Split(':').Last() + " " + AcceptedKey);
+        stand = Start("mono", "CalratecServer.exe " + port + " " + AcceptedKey);
         stand.StandardOutput.ReadLine();
     }
 
