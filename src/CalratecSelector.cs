@@ -127,7 +127,7 @@ public class CalratecSelector : Form
         Capture = false;
         Rectangle s = Selection;
         // Anything under 3 px counts as a click, and the overlay stays open.
-        if (s.Width < 3 || Selection.Height < 3) return;
+        if (s.Width < 3 || s.Height < 3) return;
         DialogResult = DialogResult.OK;
         Close();
     }
