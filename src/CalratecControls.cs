@@ -7,10 +7,9 @@ public class CalratecControls : Form
     private const int WmSysCommand = 0x0112;
     private const long ScMinimize = 0xF020;
 
-    private event Action captureRequested;
     private bool showingControls;
 
-    public event Action CaptureRequested { add { captureRequested += value; } remove { captureRequested -= value; } }
+    public event Action CaptureRequested;
 
     public void ShowControls()
     {
@@ -31,7 +30,7 @@ public class CalratecControls : Form
             // request; while ShowControls runs, the request passes through.
             if (command == ScMinimize && WindowState == FormWindowState.Minimized && !showingControls)
             {
-                if (captureRequested != null) captureRequested();
+                if (CaptureRequested != null) CaptureRequested();
                 // Returning here skips default handling, so the window state never changes.
                 return;
             }
