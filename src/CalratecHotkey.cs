@@ -5,6 +5,7 @@ using System.Windows.Forms;
 /// <summary>The global capture request: one message per keydown.</summary>
 public sealed class CalratecHotkey : NativeWindow, IDisposable
 {
+    private static readonly bool runningOnMono = Type.GetType("Mono.Runtime") != null;
     private readonly Action capture;
 
     public CalratecHotkey(Action callback)
@@ -12,7 +13,7 @@ public sealed class CalratecHotkey : NativeWindow, IDisposable
         capture = callback;
         // Parent -3 is HWND_MESSAGE, which makes this a message-only window that is never shown.
         // Mono's X11 driver cannot resolve that parent, so there the window has none.
-        CreateHandle(new CreateParams { Caption = "Calratec hotkey listener", Parent = Type.GetType("Mono.Runtime") == null ? new IntPtr(-3) : IntPtr.Zero });
+        CreateHandle(new CreateParams { Caption = "Calratec hotkey listener", Parent = runningOnMono ? IntPtr.Zero : new IntPtr(-3) });
         int id = 1;
         // With MOD_NOREPEAT, holding the keys does not send further requests.
         const uint modifiers = 0x4006; // MOD_CONTROL | MOD_SHIFT | MOD_NOREPEAT
@@ -42,5 +43,5 @@ public sealed class CalratecHotkey : NativeWindow, IDisposable
     /// Mono's X11 driver cannot destroy a window that belongs to no control, so there the handle
     /// is only released.
     /// </summary>
-    public void Dispose() { UnregisterHotKey(Handle, 1); if (Type.GetType("Mono.Runtime") == null) DestroyHandle(); else ReleaseHandle(); }
+    public void Dispose() { UnregisterHotKey(Handle, 1); if (runningOnMono) ReleaseHandle(); else DestroyHandle(); }
 }
